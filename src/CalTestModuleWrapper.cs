@@ -4,10 +4,12 @@ using System.Reflection;
 using System.Threading;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.Etms.Drivers.Interfaces;
-using CalTestModuleWrapper.Services;
 
 namespace CalTestModuleWrapper
 {
+    // Inside the namespace, so that the wrapper's own services win over the framework's.
+    using CalTestModuleWrapper.Services;
+
     /// <summary>
     /// SetDeviceType maps these to the interface names "TCPIP0", "USB0" and "GPIB0".
     /// </summary>
