@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using Agilent.CalTest.ModuleCommon;
@@ -62,10 +63,10 @@ namespace CalTestModuleWrapper
             //Set the working directory for log files if CalTest has not already
             if (mConfigurationService.WorkingDirectory == null)
             {
-                // Uses the folder that holds this assembly, without a trailing backslash, as the
+                // Uses the folder that holds this assembly, without a trailing separator, as the
                 // log directory.
                 string calTestModuleLocation = Assembly.GetExecutingAssembly().Location;
-                mConfigurationService.WorkingDirectory = calTestModuleLocation.Substring(0, calTestModuleLocation.LastIndexOf("\\"));
+                mConfigurationService.WorkingDirectory = Path.GetDirectoryName(calTestModuleLocation);
                 mConfigurationService.SetFlag("LogDirectory", mConfigurationService.WorkingDirectory);
             }
             //Set the Log Verbosity to default to the highest level if not set elsewhere
@@ -73,6 +74,11 @@ namespace CalTestModuleWrapper
             {
                 mConfigurationService.SetFlag("LogVerbosity", "DebugHighVerbosity");
             }
+
+            //Hand the module this wrapper's own services, which the module and the wrapper then fetch from it
+            mModule.AddService(new EquipmentService());
+            mModule.AddService(new LoggingService());
+            mModule.AddService(new SequenceService());
         }
 
         /// <summary>
@@ -110,7 +116,7 @@ namespace CalTestModuleWrapper
                     if (mConfigurationService.WorkingDirectory == null)
                     {
                         string calTestModuleLocation = Assembly.GetExecutingAssembly().Location;
-                        mConfigurationService.WorkingDirectory = calTestModuleLocation.Substring(0, calTestModuleLocation.LastIndexOf("\\"));
+                        mConfigurationService.WorkingDirectory = Path.GetDirectoryName(calTestModuleLocation);
                         mConfigurationService.SetFlag("LogDirectory", mConfigurationService.WorkingDirectory);
                     }
                 }
