@@ -18,7 +18,6 @@ namespace Example
             IdentifyModule module = new IdentifyModule();
             using (Wrapper wrapper = new Wrapper(module))
             {
-                wrapper.SetDeviceType("DUT", DeviceInterfaceType.LAN);
                 wrapper.SetDeviceAddress("DUT", "localhost");
                 DateTime started = DateTime.Now;
                 try

@@ -43,15 +43,16 @@ namespace Agilent.Etms.Drivers.Interfaces
             if (InterfaceName != "TCPIP0")
                 return;
             TcpClient client = new TcpClient();
+            bool answered;
             try
             {
-                if (!client.ConnectAsync(DeviceAddress, ScpiSocketPort).Wait(Timeout_ms))
-                {
-                    client.Dispose();
-                    return;
-                }
+                answered = client.ConnectAsync(DeviceAddress, ScpiSocketPort).Wait(Timeout_ms);
             }
             catch (AggregateException)
+            {
+                answered = false;
+            }
+            if (!answered)
             {
                 client.Dispose();
                 return;
