@@ -222,13 +222,14 @@ namespace CalTestModuleWrapper.Tests
         }
 
         [Fact]
-        public void ClearLogsDeletesTheRecordAndScpiLogs()
+        public void ClearLogsDeletesTheLogsWritten()
         {
             using (Wrapper wrapper = Wrap(new IdentifyModule()))
             {
                 wrapper.PerformOperation(1, null);
                 wrapper.ClearLogs();
 
+                Assert.False(File.Exists(Path.Combine(mDirectory, "IdentifyModuleOperation1Log.txt")));
                 Assert.False(File.Exists(Path.Combine(mDirectory, "IdentifyModuleOperation1Log_record.txt")));
                 Assert.False(File.Exists(Path.Combine(mDirectory, "IdentifyModuleOperation1Log_SCPI.txt")));
             }

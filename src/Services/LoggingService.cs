@@ -55,6 +55,10 @@ namespace CalTestModuleWrapper.Services
                 // FileShare.Read lets other programs read the log while it is being written.
                 mLogFileStream = mLogFileInfo.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
                 mLogFileOpen = true;
+
+                // The log path is kept once in mLogLocations so ClearLogs can delete it.
+                if (!mLogLocations.Contains(logFilePath))
+                    mLogLocations.Add(logFilePath);
             }
             catch
             {
