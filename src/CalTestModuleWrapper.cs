@@ -358,8 +358,6 @@ namespace CalTestModuleWrapper
         public CalTestStatusEnum PerformOperation(int operationNum, Object[] vars)
         {
             CalTestStatusEnum retval = CalTestStatusEnum.Performed;
-            // Resets progress left over from the previous run.
-            SequenceService.SetPercentComplete(null, 0);
             
             // Calls to PerformOperation run one at a time. A second caller blocks here until the
             // first has finished.
@@ -369,6 +367,10 @@ namespace CalTestModuleWrapper
             // derive from this name.
             try
             {
+                // Resets progress left over from the previous run. This is done under the lock, so
+                // a second caller does not reset the progress of an operation still running.
+                SequenceService.SetPercentComplete(null, 0);
+
                 // Only operations run before are marked Running. A first run keeps reporting
                 // NotRun until it ends.
                 if (mLastStatus.ContainsKey(operationNum))
