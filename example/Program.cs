@@ -19,7 +19,9 @@ namespace Example
             using (Wrapper wrapper = new Wrapper(module))
             {
                 wrapper.SetDeviceAddress("DUT", "localhost");
-                DateTime started = DateTime.Now;
+                // A second early, since file times come from a coarser clock than DateTime.Now and
+                // can fall a little before it.
+                DateTime started = DateTime.Now.AddSeconds(-1);
                 try
                 {
                     wrapper.PerformOperation(operation, new object[0]);
