@@ -44,7 +44,6 @@ namespace CalTestModuleWrapper.Services
         /// </summary>
         public override void OpenLog()
         {
-            FileMode fileMode = FileMode.Create;
             try
             {
 
@@ -139,13 +138,12 @@ namespace CalTestModuleWrapper.Services
         /// </summary>
         public override void OpenRecord()
         {
-            FileMode fileMode = FileMode.Create;
             try
             {
 
                 string recordFilePath = Path.Combine(WorkingDirectory, mRecordFileName);
                 mRecordFileInfo = new FileInfo(recordFilePath);
-                mRecordFileStream = mRecordFileInfo.Open(fileMode, FileAccess.Write, FileShare.Read);
+                mRecordFileStream = mRecordFileInfo.Open(FileMode.Create, FileAccess.Write, FileShare.Read);
                 mRecordFileOpen = true;
 
                 if (!mLogLocations.Contains(recordFilePath))
@@ -191,12 +189,11 @@ namespace CalTestModuleWrapper.Services
 
         private void OpenScpiLog()
         {
-            FileMode fileMode = FileMode.Create;
             try
             {
                 string scpiFilePath = Path.Combine(WorkingDirectory, mScpiLogFileName);
                 mScpiLogFileInfo = new FileInfo(scpiFilePath);
-                mScpiLogFileStream = mScpiLogFileInfo.Open(fileMode, FileAccess.Write, FileShare.Read);
+                mScpiLogFileStream = mScpiLogFileInfo.Open(FileMode.Create, FileAccess.Write, FileShare.Read);
                 mScpiLogFileOpen = true;
 
                 // The SCPI path is kept once in mLogLocations so ClearLogs can delete it.
