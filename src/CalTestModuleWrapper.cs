@@ -328,8 +328,7 @@ namespace CalTestModuleWrapper
             //If an operation is running, block that from being returned.
             int MaxValue = (mRunningOperation ? 99 : 100);
             int MinValue = (mRunningOperation ? 1 : 0);
-            int val = Math.Max(Math.Min(MaxValue, SequenceService.PercentComplete), MinValue);
-            return val;
+            return Math.Max(Math.Min(MaxValue, SequenceService.PercentComplete), MinValue);
         }
         #endregion
 
@@ -344,8 +343,8 @@ namespace CalTestModuleWrapper
             {
                 if (obj is AssemblyFileVersionAttribute)
                 {
-                    AssemblyFileVersionAttribute descriptionAttribute = (AssemblyFileVersionAttribute)obj;
-                    retval = descriptionAttribute.Version;
+                    AssemblyFileVersionAttribute fileVersionAttribute = (AssemblyFileVersionAttribute)obj;
+                    retval = fileVersionAttribute.Version;
                     break;
                 }
             }
