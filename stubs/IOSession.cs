@@ -16,7 +16,7 @@ namespace Agilent.Etms.Drivers.Interfaces
     public class IOSession : IDirectIO
     {
         #region Member Variables
-        private const int ScpiSocketPort = 5025;
+        public const int ScpiSocketPort = 5025;
         private TcpClient mClient;
         private StreamReader mReader;
         private StreamWriter mWriter;

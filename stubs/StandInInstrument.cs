@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Agilent.Etms.Drivers.Interfaces;
 
 namespace CalTestStubs
 {
@@ -25,7 +26,7 @@ namespace CalTestStubs
             {
                 if (mListener != null)
                     return;
-                mListener = new TcpListener(IPAddress.Loopback, 5025);
+                mListener = new TcpListener(IPAddress.Loopback, IOSession.ScpiSocketPort);
                 mListener.Start();
                 Thread listen = new Thread(Listen);
                 listen.IsBackground = true;

@@ -311,7 +311,7 @@ namespace CalTestModuleWrapper.Tests
         {
             // An instrument of the test's own on another loopback address, which drops the first
             // connection.
-            TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.3"), 5025);
+            TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.3"), IOSession.ScpiSocketPort);
             listener.Start();
             try
             {
