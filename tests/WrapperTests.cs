@@ -66,7 +66,7 @@ namespace CalTestModuleWrapper.Tests
         }
         #endregion
 
-        #region Jobs
+        #region Operations
         [Fact]
         public void WrappingJoinsTheServicesAndDefaultsTheFlags()
         {
